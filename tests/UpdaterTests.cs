@@ -43,6 +43,7 @@ public class UpdaterTests
     [Fact]
     public void UpdateMovesFilesDeletesListedOnesAndRecordsIt()
     {
+        Write(Path.Combine(App, "a.txt"), "old a");
         Write(Path.Combine(Tmp, "a.txt"), "new a");
         Write(Path.Combine(Tmp, "sub/b.txt"), "new b");
         Write(Path.Combine(Tmp, "todelete"), "old/x.txt\r\n");
@@ -81,13 +82,15 @@ public class UpdaterTests
     }
 
     [Fact]
-    public void MissingListedFileIsSkippedAndNoKeyIsMade()
+    public void MissingOrOutsideListedFilesAreSkippedAndNoKeyIsMade()
     {
+        Write(Path.Combine(root, "outside.txt"), "kept");
         Write(Path.Combine(Tmp, "a.txt"), "new a");
-        Write(Path.Combine(Tmp, "todelete"), "nope.txt\n");
+        Write(Path.Combine(Tmp, "todelete"), Path.Combine(root, "outside.txt") + "\n../outside.txt\nnope.txt\ngone/nope.txt\n");
 
         Run();
 
+        Assert.True(File.Exists(Path.Combine(root, "outside.txt")));
         Assert.True(File.Exists(Path.Combine(App, "a.txt")));
         Assert.False(Directory.Exists(Key));
     }
